@@ -1,0 +1,7 @@
+namespace BelsaTix.Admin
+{
+    public partial class Default
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlGenericControl defaultContent;
+    }
+}

@@ -30,6 +30,8 @@ namespace BelsaTix.Controllers
                 confirmationModel.Id = -3;
             if (request.Form["companies"].ToString().Trim() == "")
                 confirmationModel.Id = -3;
+            if (confirmationModel.Id == -3)
+                return confirmationModel;
 
             ViewModels.RegisterViewModel model = new ViewModels.RegisterViewModel()
             {

@@ -70,9 +70,9 @@ namespace BelsaTix.Data
             if ((From.HasValue != Length.HasValue) == true)
                 throw new ArgumentOutOfRangeException("From");
             if (Length != null && Length > 1000) throw new ArgumentOutOfRangeException("Length");
-            // The sort column is formatted into the SQL text, so only word characters, dots and
-            // square brackets are allowed.
-            if (OrderField != null && !Regex.IsMatch(OrderField, @"^[\w\.\[\]]*$"))
+            // The sort column is formatted into the SQL text, so only word characters, dots,
+            // commas and square brackets are allowed.
+            if (OrderField != null && !Regex.IsMatch(OrderField, @"^[\w\.\[\],]*$"))
                 throw new ArgumentOutOfRangeException("OrderField");
 
             using (SqlCommand command = new SqlCommand())

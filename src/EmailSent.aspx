@@ -1,0 +1,3 @@
+<%@ Page Language="C#" %>
+<%-- Sends the queued mail. A scheduler requests this page. --%>
+<% BelsaTix.Class.EmailSent.Execute(); %>

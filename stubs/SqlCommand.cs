@@ -51,7 +51,13 @@ namespace Scientia.Data.SqlClient
         public DataTable ExecuteDataTable()
         {
             DataSet ds = Run();
-            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            if (ds.Tables.Count == 0)
+                return new DataTable();
+            // The table is handed on alone, so that the caller can put it in a DataSet of its own.
+            DataTable table = ds.Tables[0];
+            ds.Tables.Remove(table);
+            table.TableName = string.Empty;
+            return table;
         }
 
         public DataRow ExecuteDataRow()

@@ -17,9 +17,9 @@
         </HeaderTemplate>
         <ItemTemplate>
                 <tr>
-                    <td><%#: Eval("CompanyName") %></td>
-                    <td><%#: Eval("Username") %></td>
-                    <td><%#: Eval("LoggedOn") %></td>
+                    <td><%# Eval("CompanyName") %></td>
+                    <td><%# Eval("Username") %></td>
+                    <td><%# Eval("LoggedOn") %></td>
                     <td>
                         <asp:Button runat="server" CommandName="Edit" CommandArgument='<%# Eval("UserId") %>' Text="Editar" CausesValidation="false" />
                         <asp:Button runat="server" CommandName="Delete" CommandArgument='<%# Eval("UserId") %>' Text="Eliminar" CausesValidation="false" />

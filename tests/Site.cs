@@ -39,7 +39,7 @@ namespace BelsaTix.Tests
             await Keep(client.PostAsync(path, new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))));
 
         public async Task<string> Send(HttpMethod method, string path, object body) =>
-            await Keep(client.SendAsync(new HttpRequestMessage(method, path) { Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json") }));
+            await Keep(client.SendAsync(new HttpRequestMessage(method, path) { Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") }));
 
         public async Task<int> SignIn(string username, string password) => int.Parse(await Post("/api/user/auth", ("Username", username), ("Password", password)));
 

@@ -28,7 +28,7 @@ start() {
     su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname = 'belsatix'\"" | grep -q 1 ||
         su postgres -c "psql -qc \"CREATE ROLE belsatix LOGIN PASSWORD 'belsatix'\""
     su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname = 'belsatix'\"" | grep -q 1 ||
-        su postgres -c "psql -qc 'CREATE DATABASE belsatix OWNER belsatix'"
+        su postgres -c "psql -qc \"CREATE DATABASE belsatix OWNER belsatix ENCODING 'UTF8' LC_COLLATE 'C.UTF-8' LC_CTYPE 'C.UTF-8' TEMPLATE template0\""
     PGPASSWORD=belsatix psql -h 127.0.0.1 -U belsatix -d belsatix -q -v ON_ERROR_STOP=1 -f "$src/App_Data/BelsaTix.sql"
     # maildev stands in for the mail server, with the user and password of Web.config.
     nohup maildev --smtp 1025 --web 1080 --ip 127.0.0.1 --incoming-user belsatix --incoming-pass belsatix >$run/maildev.log 2>&1 &

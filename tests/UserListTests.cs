@@ -38,8 +38,9 @@ namespace BelsaTix.Tests
         [Fact]
         public void FiltersByUsernameAndByFreeTextAndCountsTheMatches()
         {
-            DataTable byName = User.List(2, true, 1, 10, out int total, out int filtered, new User.FilterDefinition { Username = "ALFA.EXAMPLE" });
-            Assert.Equal(new[] { "usuario@alfa.example" }, Usernames(byName).Where(u => u.StartsWith("usuario")));
+            DataTable byName = User.List(2, true, 1, 1000, out int total, out int filtered, new User.FilterDefinition { Username = "ALFA.EXAMPLE" });
+            Assert.Contains("usuario@alfa.example", Usernames(byName));
+            Assert.All(Usernames(byName), u => Assert.EndsWith("@alfa.example", u));
             Assert.Equal(byName.Rows.Count, filtered);
             Assert.True(total > filtered);
 

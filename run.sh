@@ -4,7 +4,6 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
 src=$top/src
 run=/tmp/belsatix
-export MONO_IOMAP=all
 
 install() {
     apt-get update -qq

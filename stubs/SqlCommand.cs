@@ -122,13 +122,19 @@ namespace Scientia.Data.SqlClient
                     foreach (SqlParameter p in inputs)
                         pg.Parameters.Add(ToNpgsql(p));
 
+                    // A name that PostgreSQL folded to lower case gets back its spelling in the command text.
+                    Dictionary<string, string> spelling = new Dictionary<string, string>();
+                    foreach (Match word in Regex.Matches(CommandText, @"\w+"))
+                        if (!spelling.ContainsKey(word.Value.ToLowerInvariant()))
+                            spelling.Add(word.Value.ToLowerInvariant(), word.Value);
+
                     DataSet ds = new DataSet();
                     using (NpgsqlDataReader reader = pg.ExecuteReader())
                     {
                         do
                         {
                             if (reader.FieldCount > 0)
-                                ds.Tables.Add(Read(reader));
+                                ds.Tables.Add(Read(reader, spelling));
                         } while (reader.NextResult());
                     }
 
@@ -177,14 +183,8 @@ namespace Scientia.Data.SqlClient
         /// Reads one result into a table, with the types that SQL Server gives this code: smallint
         /// (tinyint there) as byte and bigint (COUNT) as int.
         /// </summary>
-        private DataTable Read(NpgsqlDataReader reader)
+        private static DataTable Read(NpgsqlDataReader reader, Dictionary<string, string> spelling)
         {
-            // A name that PostgreSQL folded to lower case gets back its spelling in the command text.
-            Dictionary<string, string> spelling = new Dictionary<string, string>();
-            foreach (Match word in Regex.Matches(CommandText, @"\w+"))
-                if (!spelling.ContainsKey(word.Value.ToLowerInvariant()))
-                    spelling.Add(word.Value.ToLowerInvariant(), word.Value);
-
             DataTable table = new DataTable();
             for (int i = 0; i < reader.FieldCount; i++)
             {

@@ -12,16 +12,6 @@ namespace BelsaTix.Tests
 
         private static string Path(Browser browser) => browser.Response.RequestMessage.RequestUri.AbsolutePath;
 
-        /// <summary>A company user whose password is set, and an administrator's browser.</summary>
-        private static async Task<(Browser admin, int id, string username)> User(int role = 1)
-        {
-            Browser admin = await Browser.SignedIn(Browser.Admin, Browser.AdminPassword);
-            string username = Browser.Unique("p") + "@alfa.example";
-            int id = await admin.AddCompanyUser(username, 1, "Clave1");
-            await admin.Send(HttpMethod.Post, $"/api/user/{id}/role", role);
-            return (admin, id, username);
-        }
-
         /// <summary>The name of a repeater row's button, found by the username in its row.</summary>
         private static string RowButton(string page, string username, string command) =>
             Regex.Match(page, Regex.Escape(username) + "</td>.*?name=\"([^\"]+)\" value=\"" + command + "\"", RegexOptions.Singleline).Groups[1].Value;
@@ -49,7 +39,7 @@ namespace BelsaTix.Tests
             Assert.Contains("href=\"/Admin/Users.aspx\"", page);
             Assert.Contains("href=\"/api/register/downloadAdminExcel\"", page);
 
-            (_, _, string username) = await User();
+            (_, _, string username) = await Browser.NewCompanyUser(1, "alfa.example");
             Browser company = await Browser.SignedIn(username, "Clave1");
             await company.Get("/Admin");
             Assert.Equal("/Admin/login", Path(company));
@@ -100,7 +90,8 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task ChangePasswordChecksTheCurrentOne()
         {
-            (_, _, string username) = await User(role: 0);
+            (Browser admin, int id, string username) = await Browser.NewCompanyUser(1, "alfa.example");
+            await admin.Send(HttpMethod.Post, $"/api/user/{id}/role", 0);
             Browser user = await Browser.SignedIn(username, "Clave1");
             await user.Get("/Admin/ChangePassword.aspx");
 
@@ -114,7 +105,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task RecoveredLinkSetsThePassword()
         {
-            (_, _, string username) = await User();
+            (_, _, string username) = await Browser.NewCompanyUser(1, "alfa.example");
             Browser visitor = new Browser();
             await visitor.Get("/Admin/RecoverPassword.aspx");
             await visitor.PostBack((P + "txtUserEmail", username), (P + "RecoverPasswordPushButton", "Recuperar contraseña"));

@@ -64,8 +64,7 @@ namespace BelsaTix.Tests
             string alfa = Browser.Unique("Alfa "), gamma = Browser.Unique("Gamma ");
             await Browser.Register(alfa, "ALFA");
             await Browser.Register(gamma, "GAMMA");
-            string username = Browser.Unique("export") + "@alfa.example";
-            await (await Browser.SignedIn(Browser.Admin, Browser.AdminPassword)).AddCompanyUser(username, 1, "Clave1");
+            (_, _, string username) = await Browser.NewCompanyUser(1, "alfa.example");
             Browser company = new Browser();
             Assert.Equal(1, await company.SignIn(username, "Clave1"));
 

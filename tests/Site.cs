@@ -76,6 +76,14 @@ namespace BelsaTix.Tests
             return id;
         }
 
+        /// <summary>A new company user with the password "Clave1", added by an administrator, whose browser comes back too.</summary>
+        public static async Task<(Browser admin, int id, string username)> NewCompanyUser(int companyId, string domain)
+        {
+            Browser admin = await SignedIn(Admin, AdminPassword);
+            string username = Unique("u") + "@" + domain;
+            return (admin, await admin.AddCompanyUser(username, companyId, "Clave1"), username);
+        }
+
         public static async Task<int> Register(string name, string companies)
         {
             string answer = await new Browser().Post("/api/register", ("name", name), ("channelId", "1"), ("contact", name + "@example.com"),

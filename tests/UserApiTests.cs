@@ -10,17 +10,10 @@ namespace BelsaTix.Tests
 {
     public class UserApiTests
     {
-        private static async Task<(Browser admin, int id, string username)> CompanyUser(string password = "Clave1")
-        {
-            Browser admin = await Browser.SignedIn(Browser.Admin, Browser.AdminPassword);
-            string username = Browser.Unique("u") + "@beta.example";
-            return (admin, await admin.AddCompanyUser(username, 2, password), username);
-        }
-
         [Fact]
         public async Task AuthAnswersTheRoleIdOrMinus1()
         {
-            (_, _, string username) = await CompanyUser();
+            (_, _, string username) = await Browser.NewCompanyUser(2, "beta.example");
             Assert.Equal(0, await new Browser().SignIn(Browser.Admin, Browser.AdminPassword));
             Assert.Equal(1, await new Browser().SignIn(username.ToUpper(), "Clave1"));
             Assert.Equal(-1, await new Browser().SignIn(Browser.Admin, "wrong"));
@@ -29,14 +22,14 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task AddingTheSameUsernameTwiceAnswersANegativeNumber()
         {
-            (Browser admin, _, string username) = await CompanyUser();
+            (Browser admin, _, string username) = await Browser.NewCompanyUser(2, "beta.example");
             Assert.True(int.Parse(await admin.Send(HttpMethod.Post, "/api/user/0", new { Username = username.ToUpper(), CompanyId = 1 })) < 0);
         }
 
         [Fact]
         public async Task PutUpdatesTheSignedInUsersOwnProfile()
         {
-            (Browser admin, int id, string username) = await CompanyUser();
+            (Browser admin, int id, string username) = await Browser.NewCompanyUser(2, "beta.example");
             await admin.Send(HttpMethod.Post, $"/api/user/{id}/role", 0);
             Browser self = await Browser.SignedIn(username, "Clave1");
             string renamed = "r" + username;
@@ -50,7 +43,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task PutWithAnIdUpdatesTheUserAndKeepsWhatIsLeftOut()
         {
-            (Browser admin, int id, string username) = await CompanyUser();
+            (Browser admin, int id, string username) = await Browser.NewCompanyUser(2, "beta.example");
 
             Assert.Equal("0", await admin.Send(HttpMethod.Put, "/api/user/" + id, new { Username = "r" + username }));
             Assert.Equal(1, await new Browser().SignIn("r" + username, "Clave1"));
@@ -61,7 +54,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task PasswordChangesTheCallersOwnPassword()
         {
-            (_, _, string username) = await CompanyUser();
+            (_, _, string username) = await Browser.NewCompanyUser(2, "beta.example");
             Browser user = await Browser.SignedIn(username, "Clave1");
 
             Assert.Equal("false", await user.Send(HttpMethod.Post, "/api/user/password", new { Current = "wrong", New = "Otra1" }));
@@ -72,7 +65,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task RecoverPasswordSetsThePasswordWithTheCodeAndSignsIn()
         {
-            (_, _, string username) = await CompanyUser();
+            (_, _, string username) = await Browser.NewCompanyUser(2, "beta.example");
             Assert.True(Data.User.RecoverPassword(username, out Guid code));
             Browser user = new Browser();
 
@@ -85,7 +78,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task DeleteRemovesTheUserFromTheLists()
         {
-            (Browser admin, int id, string username) = await CompanyUser();
+            (Browser admin, int id, string username) = await Browser.NewCompanyUser(2, "beta.example");
 
             Assert.Equal("1", await admin.Send(HttpMethod.Delete, "/api/user/" + id, null));
             Assert.DoesNotContain(username, await admin.Get("/api/user/fill/1"));
@@ -95,7 +88,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task ListAnswersTheDataTablesPageAndItsFilter()
         {
-            (Browser admin, _, string username) = await CompanyUser();
+            (Browser admin, _, string username) = await Browser.NewCompanyUser(2, "beta.example");
             int total = Db.Scalar<int>("SELECT COUNT(*) FROM \"user\"");
 
             JObject found = JObject.Parse(await admin.Get($"/api/user/list?draw=3&start=0&length=10&order[0][column]=1&order[0][dir]=desc&search[value]={username.ToUpper()}"));
@@ -112,7 +105,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task ProfileRoleFillAndRolesAnswerTheAdmin()
         {
-            (Browser admin, int id, string username) = await CompanyUser();
+            (Browser admin, int id, string username) = await Browser.NewCompanyUser(2, "beta.example");
 
             await admin.Send(HttpMethod.Post, $"/api/user/{id}/role", 0);
             JObject profile = JObject.Parse(await admin.Get($"/api/user/{id}/profile"));
@@ -125,7 +118,7 @@ namespace BelsaTix.Tests
         [Fact]
         public async Task AdminCallsAreRefusedToACompanyUserAndToAnonymousCallers()
         {
-            (_, int id, string username) = await CompanyUser();
+            (_, int id, string username) = await Browser.NewCompanyUser(2, "beta.example");
             foreach (Browser caller in new[] { await Browser.SignedIn(username, "Clave1"), new Browser() })
             {
                 await caller.Get("/api/user/roles");

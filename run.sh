@@ -13,8 +13,10 @@ install() {
 
 stop() {
     [ -f $run/nginx.pid ] && nginx -c $run/nginx.conf -s stop 2>/dev/null || true
-    pkill -f fastcgi-mono-server4 || true
-    pkill -f "maildev --smtp 1025" || true
+    for name in fastcgi maildev; do
+        [ -f $run/$name.pid ] && kill "$(cat $run/$name.pid)" 2>/dev/null || true
+        rm -f $run/$name.pid
+    done
     sleep 1
 }
 
@@ -31,12 +33,14 @@ start() {
     PGPASSWORD=belsatix psql -h 127.0.0.1 -U belsatix -d belsatix -q -v ON_ERROR_STOP=1 -f "$src/App_Data/BelsaTix.sql"
     # maildev stands in for the mail server, with the user and password of Web.config.
     nohup maildev --smtp 1025 --web 1080 --ip 127.0.0.1 --incoming-user belsatix --incoming-pass belsatix >$run/maildev.log 2>&1 &
+    echo $! >$run/maildev.pid
     # fastcgi-mono-server4 behind nginx stands in for IIS.
     nohup fastcgi-mono-server4 /applications=/:"$src" /socket=tcp:127.0.0.1:9000 >$run/fastcgi.log 2>&1 &
+    echo $! >$run/fastcgi.pid
     sed "s|@SRC@|$src|; s|@RUN@|$run|g" "$top/stubs/nginx.conf" >$run/nginx.conf
     nginx -c $run/nginx.conf
     for i in $(seq 1 120); do
-        curl -sf -o /dev/null http://127.0.0.1:8080/Admin/login && curl -sf -o /dev/null http://127.0.0.1:1080/ && break
+        curl -sf -o /dev/null http://127.0.0.1:8080/Admin/login && curl -sf -o /dev/null http://127.0.0.1:1080/api/email && break
         sleep 1
     done
     echo "The site answers on http://127.0.0.1:8080/Admin/login; maildev shows the mail on http://127.0.0.1:1080"

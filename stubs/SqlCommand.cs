@@ -168,6 +168,7 @@ namespace Scientia.Data.SqlClient
             { SqlDbType.Money, Tuple.Create(NpgsqlDbType.Numeric, typeof(decimal)) },
             { SqlDbType.DateTime, Tuple.Create(NpgsqlDbType.Timestamp, typeof(DateTime)) },
             { SqlDbType.UniqueIdentifier, Tuple.Create(NpgsqlDbType.Uuid, typeof(Guid)) },
+            { SqlDbType.VarBinary, Tuple.Create(NpgsqlDbType.Bytea, typeof(byte[])) },
         };
 
         private static NpgsqlParameter ToNpgsql(SqlParameter p)

@@ -39,12 +39,16 @@ namespace BelsaTix.Tests
             Assert.Contains("href=\"/Admin/Users.aspx\"", page);
             Assert.Contains("href=\"/api/register/downloadAdminExcel\"", page);
 
-            (_, _, string username) = await Browser.NewCompanyUser(1, "alfa.example");
-            Browser company = await Browser.SignedIn(username, "Clave1");
+            (_, int id, string username) = await Browser.NewCompanyUser(1, "alfa.example");
+            Browser company = await Browser.SignedIn(username, "Clave1"), deleted = await Browser.SignedIn(username, "Clave1");
             await company.Get("/Admin");
             Assert.Equal("/Admin/login", Path(company));
             await company.Get("/api/register/downloadExcel");
             Assert.Equal(System.Net.HttpStatusCode.Unauthorized, company.Response.StatusCode);
+
+            await admin.Send(HttpMethod.Delete, "/api/user/" + id, null);
+            await deleted.Get("/Admin");
+            Assert.Equal("/Admin/login", Path(deleted));
         }
 
         [Fact]

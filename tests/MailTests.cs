@@ -21,7 +21,7 @@ namespace BelsaTix.Tests
             await visitor.Get("/Admin/RecoverPassword.aspx");
             await visitor.PostBack(("ctl00$ContentPlaceHolder1$txtUserEmail", "usuario@beta.example"), ("ctl00$ContentPlaceHolder1$RecoverPasswordPushButton", "Recuperar contraseña"));
 
-            Assert.Contains("Nuevo registro: " + name, await visitor.Get("/EmailSent.aspx"));
+            Assert.DoesNotContain("Nuevo registro: " + name, await visitor.Get("/EmailSent.aspx"));
             JArray mails = await Delivered();
 
             JToken alfa = mails.Single(m => (string)m["subject"] == "Nuevo registro: " + name && (string)m["to"][0]["address"] == "alfa@seguros.example");
@@ -37,13 +37,15 @@ namespace BelsaTix.Tests
         }
 
         [Fact]
-        public async Task SenderCancelsAMessageWithNoRecipients()
+        public void SenderCalledWithNoRequestSendsAndCancelsAMessageWithNoRecipients()
         {
             var values = new[] { Tuple.Create("{{BASEURL}}", "http://127.0.0.1:8080"), Tuple.Create("{{RECOVERYLINK}}", "-") };
             int lonely = Email.Save(2, Email.MessageType.Html, null, new Email.InvolvedEmail[0], values, null);
-            Email.Save(2, Email.MessageType.Html, null, new[] { new Email.InvolvedEmail { Email = "alguien@example.com", EmailToType = Email.EmailToType.To } }, values, null);
+            int sent = Email.Save(2, Email.MessageType.Html, null, new[] { new Email.InvolvedEmail { Email = "alguien@example.com", EmailToType = Email.EmailToType.To } }, values, null);
 
-            await new Browser().Get("/EmailSent.aspx");
+            Class.EmailSent.Execute();
+
+            Assert.Equal((int)Email.SentStatusType.OK, Db.Scalar<int>("SELECT SentStatusTypeId FROM Email WHERE EmailId = @p0", sent));
 
             Assert.Equal((int)Email.SentStatusType.Cancel, Db.Scalar<int>("SELECT SentStatusTypeId FROM Email WHERE EmailId = @p0", lonely));
             Assert.StartsWith("No se encontraron recipientes", Db.Scalar<string>("SELECT SentMessage FROM Email WHERE EmailId = @p0", lonely));

@@ -36,6 +36,8 @@ namespace BelsaTix.Tests
 
             Assert.Equal("{\"Id\":-3}", await visitor.Post("/api/register", ("name", ""), ("channelId", "1"), ("contact", "x@example.com"), ("companies", "ALFA"), ("provinceId", "1"), ("city", "X")));
             Assert.Equal("{\"Id\":-3}", await visitor.Post("/api/register", ("name", "Ana"), ("channelId", ""), ("contact", "x@example.com"), ("companies", "ALFA"), ("provinceId", "1"), ("city", "X")));
+            Assert.Equal("{\"Id\":-3}", await visitor.Post("/api/register", ("name", "Ana"), ("channelId", "1"), ("contact", "x@example.com"), ("companies", "ALFA"), ("provinceId", ""), ("city", "X")));
+            Assert.Equal("{\"Id\":-3}", await visitor.Post("/api/register", ("channelId", "1"), ("contact", "x@example.com"), ("companies", "ALFA"), ("provinceId", "1")));
             Assert.Equal(before, Db.Scalar<int>("SELECT COUNT(*) FROM Register"));
         }
 

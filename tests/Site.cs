@@ -67,13 +67,11 @@ namespace BelsaTix.Tests
             return browser;
         }
 
-        /// <summary>Adds a company user through the API and gives it a password; returns its id.</summary>
+        /// <summary>Adds a company user with its password through the API; returns its id.</summary>
         public async Task<int> AddCompanyUser(string username, int companyId, string password)
         {
-            Assert.Equal("0", await Send(HttpMethod.Post, "/api/user/0", new { Username = username, CompanyId = companyId }));
-            int id = Db.Scalar<int>("SELECT UserId FROM \"user\" WHERE Username = @p0", username);
-            Assert.Equal("0", await Send(HttpMethod.Put, "/api/user/" + id, new { Password = password }));
-            return id;
+            Assert.Equal("0", await Send(HttpMethod.Post, "/api/user/0", new { Username = username, CompanyId = companyId, Password = password }));
+            return Db.Scalar<int>("SELECT UserId FROM \"user\" WHERE Username = @p0", username);
         }
 
         /// <summary>A new company user with the password "Clave1", added by an administrator, whose browser comes back too.</summary>

@@ -49,6 +49,8 @@ namespace BelsaTix.Tests
             Assert.Equal(1, await new Browser().SignIn("r" + username, "Clave1"));
             Assert.Equal("0", await admin.Send(HttpMethod.Put, "/api/user/" + id, new { UserRoleId = 0, Password = "Nueva1" }));
             Assert.Equal(0, await new Browser().SignIn("r" + username, "Nueva1"));
+            Assert.Equal("0", await admin.Send(HttpMethod.Put, "/api/user/" + id, new { Avatar = "data:image/png;base64,AQID" }));
+            Assert.Equal("image/png", Db.Scalar<string>("SELECT AvatarMimeType FROM \"user\" WHERE UserId = @p0 AND Avatar = '\\x010203'", id));
         }
 
         [Fact]
@@ -124,6 +126,8 @@ namespace BelsaTix.Tests
                 await caller.Get("/api/user/roles");
                 Assert.Equal(HttpStatusCode.Unauthorized, caller.Response.StatusCode);
                 await caller.Send(HttpMethod.Delete, "/api/user/" + id, null);
+                Assert.Equal(HttpStatusCode.Unauthorized, caller.Response.StatusCode);
+                await caller.Send(HttpMethod.Post, "/api/user/0", new { Username = "r" + username, CompanyId = 2 });
                 Assert.Equal(HttpStatusCode.Unauthorized, caller.Response.StatusCode);
             }
             Assert.Equal(1, await new Browser().SignIn(username, "Clave1"));

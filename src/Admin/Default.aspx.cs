@@ -24,8 +24,9 @@ namespace BelsaTix.Admin
 
             UserData userData = LoginInfo.Get();
 
-            // A signed-in user who is not an administrator is signed out before the redirect.
-            if (userData.UserRoleId != (int)UserRole.Admin)
+            // A signed-in user who is not an administrator, or whose user is gone, is signed out
+            // before the redirect.
+            if (userData == null || userData.UserRoleId != (int)UserRole.Admin)
             {
                 FormsAuthentication.SignOut();
                 Response.Redirect("/Admin", true);

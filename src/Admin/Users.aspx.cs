@@ -126,9 +126,9 @@ namespace BelsaTix.Admin
                 viewmodel.Username = username;
                 viewmodel.CompanyId = companyId;
 
-                // An empty GUID plus the current time is passed as the starting password, so the
-                // user sets a real one through an emailed link.
-                int result = Data.User.Add(viewmodel, Guid.Empty.ToString() + DateTime.Now.ToString());
+                // A new random GUID is passed as the starting password, so the user sets a real
+                // one through an emailed link.
+                int result = Data.User.Add(viewmodel, Guid.NewGuid().ToString());
 
                 // A negative result is shown with the user-exists message.
                 if (result < 0)
@@ -153,11 +153,13 @@ namespace BelsaTix.Admin
         }
 
         /// <summary>
-        /// Server validators are not checked here, unlike in cmdAdd_Click.
+        /// Saves only when the server validators pass, as in cmdAdd_Click.
         /// </summary>
         protected void cmdUpdate_Click(object sender, EventArgs e)
         {
             this.valUserExistsMsg.Visible = false;
+            if (!Page.IsValid)
+                return;
             var viewmodel = new UserViewModel
             {
                 Id = Convert.ToInt32(editUserId.Value),

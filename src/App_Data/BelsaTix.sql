@@ -27,7 +27,9 @@ CREATE TABLE "user" (
     RecoveryGuid uuid,
     LoggedOn timestamp,
     EditorUserId int,
-    EditedOn timestamp);
+    EditedOn timestamp,
+    Avatar bytea,
+    AvatarMimeType varchar(100));
 -- Usernames compare without regard to case.
 CREATE UNIQUE INDEX User_Username ON "user" (lower(Username));
 CREATE TABLE Register (
@@ -135,17 +137,17 @@ BEGIN
     RETURN n;
 END $$ LANGUAGE plpgsql;
 
--- A new user is a company user with no password: it sets one through the recovery link.
+-- A new user is a company user, with the password given or none.
 -- Returns the new id, or -1 when the username is taken.
-CREATE FUNCTION User_Add(username varchar, companyid int, editoruserid int) RETURNS int AS $$
+CREATE FUNCTION User_Add(username varchar, companyid int, editoruserid int, password varchar DEFAULT NULL) RETURNS int AS $$
 #variable_conflict use_column
 DECLARE newId int;
 BEGIN
     IF EXISTS (SELECT 1 FROM "user" WHERE lower(Username) = lower(User_Add.username)) THEN
         RETURN -1;
     END IF;
-    INSERT INTO "user" (Username, CompanyId, UserRoleId, EditorUserId, EditedOn)
-    VALUES (User_Add.username, User_Add.companyid, 1, User_Add.editoruserid, now())
+    INSERT INTO "user" (Username, PasswordHash, CompanyId, UserRoleId, EditorUserId, EditedOn)
+    VALUES (User_Add.username, HashPassword(User_Add.password), User_Add.companyid, 1, User_Add.editoruserid, now())
     RETURNING UserId INTO newId;
     RETURN newId;
 END $$ LANGUAGE plpgsql;
@@ -153,7 +155,8 @@ END $$ LANGUAGE plpgsql;
 -- A parameter left out (NULL) keeps the stored value. Returns 1, 0 for an unknown user, or -1
 -- when the new username is taken.
 CREATE FUNCTION User_Update(userid int, username varchar DEFAULT NULL, companyid int DEFAULT NULL, editoruserid int DEFAULT NULL,
-                            userrole smallint DEFAULT NULL, password varchar DEFAULT NULL) RETURNS int AS $$
+                            userrole smallint DEFAULT NULL, password varchar DEFAULT NULL,
+                            avatar bytea DEFAULT NULL, avatarmimetype varchar DEFAULT NULL) RETURNS int AS $$
 #variable_conflict use_column
 DECLARE n int;
 BEGIN
@@ -165,6 +168,8 @@ BEGIN
         CompanyId = COALESCE(User_Update.companyid, CompanyId),
         UserRoleId = COALESCE(User_Update.userrole, UserRoleId),
         PasswordHash = COALESCE(HashPassword(User_Update.password), PasswordHash),
+        Avatar = COALESCE(User_Update.avatar, Avatar),
+        AvatarMimeType = COALESCE(User_Update.avatarmimetype, AvatarMimeType),
         EditorUserId = COALESCE(User_Update.editoruserid, EditorUserId),
         EditedOn = now()
     WHERE UserId = User_Update.userid;

@@ -84,12 +84,10 @@ namespace BelsaTix.Class
                                                     break;
                                             }
                                         }
-                                        HttpContext.Current.Response.Write(objDTR["Subject"].ToString());
                                         emailMessage.Subject = objDTR["Subject"].ToString();
 
                                         if (((objDTR["BodyHtml"] == DBNull.Value) ^ (objDTR["BodyPlainText"] == DBNull.Value)))
                                         {
-                                            HttpContext.Current.Response.Write(objDTR["BodyHtml"]);
                                             var bodyBuilder = new MimeKit.BodyBuilder();
                                             if (objDTR["BodyHtml"] != DBNull.Value)
                                                 bodyBuilder.HtmlBody = objDTR["BodyHtml"].ToString();

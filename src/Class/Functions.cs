@@ -41,7 +41,7 @@ namespace BelsaTix.Class
         {
             var response = new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new ByteArrayContent(ExcelExport.ExportToBytes(ExcelExport.Format.Xlsx, table, "Registros", true))
+                Content = new ByteArrayContent(ExcelExport.ExportToBytes(ExcelExport.Format.Xlsx, table, solapa, true))
             };
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
             response.Content.Headers.Add("Content-Disposition", String.Format("attachment;filename=\"{0}.xlsx\"", filename));

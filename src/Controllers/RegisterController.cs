@@ -22,13 +22,15 @@ namespace BelsaTix.Controllers
             HttpRequest request = HttpContext.Current.Request;
 
             //  Validations
-            if (request.Form["name"].ToString().Trim() == "")
+            if ((request.Form["name"] ?? "").Trim() == "")
                 confirmationModel.Id = -3;
-            if (request.Form["channelId"].ToString().Trim() == "")
+            if ((request.Form["channelId"] ?? "").Trim() == "")
                 confirmationModel.Id = -3;
-            if (request.Form["contact"].ToString().Trim() == "")
+            if ((request.Form["contact"] ?? "").Trim() == "")
                 confirmationModel.Id = -3;
-            if (request.Form["companies"].ToString().Trim() == "")
+            if ((request.Form["companies"] ?? "").Trim() == "")
+                confirmationModel.Id = -3;
+            if ((request.Form["provinceId"] ?? "").Trim() == "")
                 confirmationModel.Id = -3;
             if (confirmationModel.Id == -3)
                 return confirmationModel;
@@ -41,7 +43,7 @@ namespace BelsaTix.Controllers
                 Companies = request.Form["companies"].ToString(),
                 IP = Functions.GetVisitorIPAddress(),
                 ProvinceId = Convert.ToByte(request.Form["provinceId"]),
-                City = request.Form["city"].ToString()
+                City = Convert.ToString(request.Form["city"])
             };
 
             int id = 0;

@@ -62,7 +62,7 @@ namespace BelsaTix.Controllers
 
         //  Add new user
         [Route("api/user/{userId:int}")]
-        [Authorize]
+        [Authorize(Roles = "Admin")]
         public Int32 Post([FromBody] UserDataProfile data)
         {
             try
@@ -240,7 +240,8 @@ namespace BelsaTix.Controllers
                 }
 
                 data.Id = userId;
-                Data.User.Update((UserViewModel)data, data.Password, cdata, contentType);
+                if (Data.User.Update((UserViewModel)data, data.Password, cdata, contentType) <= 0)
+                    return -2;
 
                 //  Update current data
                 LoginInfo.Update();

@@ -205,7 +205,8 @@ namespace BelsaTix.Data
         }
 
         /// <summary>
-        /// Creates a user. The signed-in user's id is recorded as the editor.
+        /// Creates a user with the password, when one is given. The signed-in user's id is recorded
+        /// as the editor.
         /// </summary>
         internal static int Add(UserViewModel user, string password)
         {
@@ -216,6 +217,8 @@ namespace BelsaTix.Data
                 // LoginInfo.Get() supplies the signed-in user, so this call needs a signed-in
                 // request.
                 command.Parameters.Add("@EditorUserId", SqlDbType.Int).Value = BelsaTix.Security.LoginInfo.Get().UserId;
+                if (string.IsNullOrEmpty(password) == false)
+                    command.Parameters.Add("@Password", SqlDbType.NVarChar, 100).Value = password;
 
                 return command.ExecuteReturnInt32();
             }
@@ -430,6 +433,12 @@ namespace BelsaTix.Data
                 // procedure gets no @Password.
                 if (string.IsNullOrEmpty(password) == false)
                     command.Parameters.Add("@Password", SqlDbType.NVarChar, 100).Value = password;
+                // The avatar and its mime type are sent only when an avatar is given.
+                if (avatar != null)
+                {
+                    command.Parameters.Add("@Avatar", SqlDbType.VarBinary, -1).Value = avatar;
+                    command.Parameters.Add("@AvatarMimeType", SqlDbType.VarChar, 100).Value = avatarMimeType;
+                }
 
                 return command.ExecuteReturnInt32();
             }
